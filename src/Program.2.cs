@@ -4,11 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zalnovel.Core;
-using Zalnovel.Language;
-using Zalnovel.Logics.HQL;
-using Zalnovel.MetaDB;
 using Zalnovel.Model;
-using Zalnovel.Utility;
 
 #endregion
 
@@ -1054,10 +1050,8 @@ namespace Zalnovel.Tools.HCL
 			}
 			else if (IsAllReceivePathsContainsSection(reactions[2], reactions[0]))
 			{
-				// Only this branch leaves r2 and r3 the same reaction, so reactions[2] is never
-				// assigned to any of r1, r2 or r3.
 				r1 = reactions[0];
-				r2 = reactions[1];
+				r2 = reactions[2];
 				r3 = reactions[1];
 			}
 			else
@@ -1125,10 +1119,9 @@ namespace Zalnovel.Tools.HCL
 
 			MakeLoopAndChainInMachine(machine, h.Key, n1.Key, n4.Key, n2.Key, n3.Key, a1, a2, a3);
 
-			// n3 is passed to MakeLoopAndChainInMachine, but only n1, n2 and n4 are put in the
-			// result list.
 			result.Add(n1);
 			result.Add(n2);
+			result.Add(n3);
 			result.Add(n4);
 
 			return result;

@@ -17,6 +17,47 @@ namespace Zalnovel.Tools.HCL
     public partial class Program
     {
         private static bool FUseRegisters = false;
+        private static bool FChanged = true;
+        private static int FCounter;
+        private static Dictionary<string, string> FVariables = new Dictionary<string, string>();
+        private static Dictionary<string, MetaTextLine> FHandlers = new Dictionary<string, MetaTextLine>();
+        private static List<string> FGlobalVariables = new List<string>();
+        private static Dictionary<string, int> FGlobalVariablesUsage = new Dictionary<string, int>();
+        private static Dictionary<string, string> FGlobalVariableTypes = new Dictionary<string, string>();
+        private static int FUsedRegisters;
+        private static int FMaxLocalVariableIndex;
+        private static List<string> FHandlersToDelete = new List<string>();
+        private static Dictionary<string, string> FActivatorRule = new Dictionary<string, string>();
+        private static List<DslTemplate> FDslTemplates = new List<DslTemplate>();
+
+        // The long heads of the lambdas that the compiler itself writes, and their short forms.
+        private static Dictionary<string, string> FForms = new Dictionary<string, string>
+        {
+            { @"<concat:", @"<K:" },
+            { @"<ToHex:", @"<h:" },
+            { @"<GetBytes:", @"<g:" },
+            { @"<MakeDictionary:", @"<D:" }
+        };
+
+        private static RuleSet FTransformator = new RuleSet(RemoveEmptySections);
+        private static RuleSet FOptimizer = new RuleSet(RemoveEmptySections, RemoveSelfAssignments);
+
+        /// <summary>
+        /// hcl &lt;machine folder&gt; &lt;output folder&gt; &lt;obj folder&gt; [-small]
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            if (args.Length < 3)
+            {
+                Console.WriteLine(@"usage: hcl <machine folder> <output folder> <obj folder> [-small]");
+                return 1;
+            }
+
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            Directory.CreateDirectory(args[2]);
+            Convert(args[0].TrimEnd(Path.DirectorySeparatorChar), args[1], args[2], args.Contains("-small"));
+            return 0;
+        }
 
         /// <summary>
         /// Runs the whole pipeline for one machine folder: copies the .utx sources into obj,
