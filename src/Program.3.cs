@@ -597,7 +597,7 @@ namespace Zalnovel.Tools.HCL
 
         /// <summary>
         /// Adds the uses of each global below the handler to FGlobalVariablesUsage: &lt;N&gt; in
-        /// values, and N as the key of a Set or Store entry.
+        /// keys and values, and N as the key of a Set or Store entry.
         /// </summary>
         private static void CountGlobalVariables(MetaTextLine handler)
         {
@@ -606,7 +606,7 @@ namespace Zalnovel.Tools.HCL
                 foreach (var name in FGlobalVariables)
                 {
                     var global = name.MakeGlobalVariableName();
-                    var uses = Regex.Matches(n.KeyValue, Regex.Escape(global)).Count;
+                    var uses = Regex.Matches(n.Value, Regex.Escape(global)).Count;
                     if ((handler.Key == "Set" || handler.Key == "Store") && n.Key == name) uses++;
                     if (uses > 0) FGlobalVariablesUsage[global] = FGlobalVariablesUsage.GetValueOrDefault(global) + uses;
                 }
