@@ -40,9 +40,9 @@ namespace Zalnovel.Tools.HCL.Tests
             if (small) start.ArgumentList.Add("-small");
             using (var p = Process.Start(start))
             {
-                var output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(60000), "hcl did not finish");
-                Assert.True(p.ExitCode == 0, output);
+                var output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(60000)) p.Kill(true);
+                Assert.True(p.HasExited && p.ExitCode == 0, output.Result);
             }
             return obj;
         }
