@@ -662,20 +662,14 @@ namespace Zalnovel.Tools.HCL
             }
 
             var used = new HashSet<string>();
-            foreach (var state in machine.QueryNode("States").Nodes)
+            foreach (var transition in QueryTransitions(machine.QueryNode("States"), null))
             {
-                var transitions = state.QueryNode("Transitions");
-                if (transitions == null) continue;
+                var handler = transition.QueryNode("Handler");
+                if (handler == null) continue;
 
-                foreach (var transition in transitions.Nodes)
-                {
-                    var handler = transition.QueryNode("Handler");
-                    if (handler == null) continue;
-
-                    if (!FHandlers.ContainsKey(handler.KeyValue))
-                        Console.WriteLine(@"[HCL] Переход {0} в состоянии {1} ссылается на неизвестный обработчик {2}", transition.Key, state.Key, handler.KeyValue);
-                    used.Add(handler.KeyValue);
-                }
+                if (!FHandlers.ContainsKey(handler.KeyValue))
+                    Console.WriteLine(@"[HCL] Переход {0} в состоянии {1} ссылается на неизвестный обработчик {2}", transition.Key, transition.Parent.Parent.Key, handler.KeyValue);
+                used.Add(handler.KeyValue);
             }
 
             foreach (var key in FHandlers.Keys)
@@ -721,8 +715,7 @@ namespace Zalnovel.Tools.HCL
                 transitions?.RemoveNodes(transitions.Nodes.Where(t => t.KeyValue == state.Key && t.QueryNode("Handler") == null));
             }
 
-            var reached = new HashSet<string>(states.Nodes.Where(s => s.QueryNode("Transitions") != null)
-                .SelectMany(s => s.QueryNode("Transitions").Nodes).Select(t => t.KeyValue));
+            var reached = new HashSet<string>(QueryTransitions(states, null).Select(t => t.KeyValue));
             states.RemoveNodes(states.Nodes.Skip(1).Where(s => !reached.Contains(s.Key)));
         }
     }
