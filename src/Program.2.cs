@@ -111,11 +111,12 @@ namespace Zalnovel.Tools.HCL
 			List<MetaTextLine> st1 = new List<MetaTextLine>();
 			List<MetaTextLine> st2 = new List<MetaTextLine>();
 
-			// This assumes every state has a Transitions node. A state without one would make ts
-			// null here.
 			foreach (MetaTextLine s in states.Nodes)
 			{
 				MetaTextLine ts = s.QueryNode("Transitions");
+
+				if (ts == null)
+					continue;
 
 				foreach (MetaTextLine st in ts.Nodes)
 				{
@@ -822,7 +823,7 @@ namespace Zalnovel.Tools.HCL
 				List<MetaTextLine> removelist = new List<MetaTextLine>();
 
 				// если в секции "*" ищем условия NP[i] == ANY
-				if (verify.Nodes[0].KeyValue == "*")
+				if (verify.Nodes[i].KeyValue == "*")
 				{
 					for (Int32 o = i + 1; o < verify.Nodes.Count; o++)
 					{
@@ -1163,6 +1164,9 @@ namespace Zalnovel.Tools.HCL
 
 		private static void SimplifyMachine(MetaTextLine states)
 		{
+			if (states == null)
+				return;
+
 			List<KeyValuePair<MetaTextLine, MetaTextLine>> dl = new List<KeyValuePair<MetaTextLine, MetaTextLine>>();
 
 			do

@@ -689,6 +689,7 @@ namespace Zalnovel.Tools.HCL
         private static void RewriteStateMachine(MetaTextLine machine)
         {
             var states = machine.QueryNode("States");
+            if (states == null) return;
 
             for (var merged = true; merged;)
             {

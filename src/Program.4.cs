@@ -20,10 +20,14 @@ namespace Zalnovel.Tools.HCL
 		}
 
 		/// <summary>
-		/// The transitions of every state; only those that run handlerKey unless it is null.
+		/// The transitions of every state (none without States); only those that run handlerKey
+		/// unless it is null.
 		/// </summary>
 		private static List<MetaTextLine> QueryTransitions(MetaTextLine states, String handlerKey)
 		{
+			if (states == null)
+				return new List<MetaTextLine>();
+
 			return states.Nodes.Select(s => s.QueryNode("Transitions")).Where(ts => ts != null).SelectMany(ts => ts.Nodes)
 				.Where(t => handlerKey == null || t.QueryNode("Handler")?.KeyValue == handlerKey).ToList();
 		}

@@ -75,15 +75,14 @@ namespace Zalnovel.Tools.HCL
                 }
                 catch (IOException e)
                 {
-                    // The first copy overwrites and gets one retry after a one second pause. The
-                    // retry passes no overwrite flag, and an IOException it throws is not caught,
-                    // so it ends the conversion.
+                    // The copy gets one retry after a one second pause. An IOException the retry
+                    // throws is not caught, so it ends the conversion.
                     Console.WriteLine(@"[FATAL] " + e);
                     Console.WriteLine(@"[HCL] Ожидаем 1 секунду и повторяем попытку");
 
                     Thread.Sleep(1000);
 
-                    LongFile.Copy(fileName, obj + Path.DirectorySeparatorChar + Path.GetFileName(fileName));
+                    LongFile.Copy(fileName, obj + Path.DirectorySeparatorChar + Path.GetFileName(fileName), true);
                 }
             }
 
@@ -570,12 +569,8 @@ namespace Zalnovel.Tools.HCL
                         var verifySection = handler.QueryNode("Verify");
                         if (verifySection != null)
                         {
-                            foreach (var reaction in verifySection.Nodes)
-                            {
-                                // A reaction marked "-" makes the whole method return, not only
-                                // this handler.
-                                if (reaction.KeyValue == "-") return;
-                            }
+                            // A reaction marked "-" leaves this handler as it is.
+                            if (verifySection.Nodes.Any(reaction => reaction.KeyValue == "-")) continue;
                             foreach (var reaction in verifySection.Nodes)
                             {
                                 var setSection = reaction.QueryNode("Set");
@@ -817,10 +812,11 @@ namespace Zalnovel.Tools.HCL
                     }
                 }
 
-                // A type of Verify only, with or without bit 1, qualifies for the verify check.
+                // A type of Verify only, with or without bit 1, qualifies for the verify check; a
+                // Receive with no Verify does not.
                 if (handlerType == 2 || (handlerType ^ 1) == 2)
                 {
-                    if (CheckOptimizedVerify(handler, handler.QueryNode("Verify"), machine))
+                    if (handler.QueryNode("Verify") != null && CheckOptimizedVerify(handler, handler.QueryNode("Verify"), machine))
                     {
                         handlerType |= 64;
                     }
@@ -1019,9 +1015,8 @@ namespace Zalnovel.Tools.HCL
                 foreach (var reaction in setSection.Nodes)
                 {
                     // A local is inlined into the action when it is not read inside the action's
-                    // Receive block, or inside an Await block that has no Receive. An Invoke with
-                    // no Send or Raise blocks inlining entirely.
-                    if (IsLocalVariable(reaction.Key) && CanBeInlined(reaction.Key, actionSection))
+                    // Receive block, or inside an Await block that has no Receive.
+                    if (IsLocalVariable(reaction.Key) && CanBeInlined(reaction.Key, line))
                     {
                         InlineVariable(actionSection, reaction.Key, reaction.KeyValue);
                     }
@@ -1140,7 +1135,7 @@ namespace Zalnovel.Tools.HCL
                     newValue += MetaTextLine.RemoveComments(n.Value).Trim();
                     // The parent link is cleared on every child. Comments are removed from
                     // selector lines but kept in dictionary lines.
-                    l.Parent = null;
+                    n.Parent = null;
                 }
                 l.Clear();
                 l.KeyValue = newValue;
@@ -1151,7 +1146,7 @@ namespace Zalnovel.Tools.HCL
                 foreach (var n in l.Nodes)
                 {
                     newValue += n.Value.Trim();
-                    l.Parent = null;
+                    n.Parent = null;
                 }
                 l.Clear();
                 l.KeyValue = newValue;

@@ -7,11 +7,6 @@ namespace Zalnovel.Platform
     /// </summary>
     public static class LongFile
     {
-        public static void Copy(string source, string destination)
-        {
-            File.Copy(source, destination);
-        }
-
         public static void Copy(string source, string destination, bool overwrite)
         {
             File.Copy(source, destination, overwrite);

@@ -27,6 +27,8 @@ namespace Zalnovel.Tools.HCL.Tests
             return transitions.Select(x => $"{State(x.s)} {x.t.Key} : {State(x.t.KeyValue)} = " + (x.h == null ? "" : Flat(g.QueryNode(x.h)))).ToArray();
         }
 
+        private static string Indent(string text) => string.Concat(text.Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Select(l => "\t" + l + "\n"));
+
         private static string Flat(MetaTextLine l) => string.Join(" ", l.Nodes
             .Where(n => n.Key != "Step" && !(n.Nodes.Count > 0 && n.Nodes.All(c => c.Key == "Step")))
             .Select(n => n.Nodes.Count == 0 ? n.Value : n.Value + "{" + Flat(n) + "}"));
@@ -71,6 +73,37 @@ namespace Zalnovel.Tools.HCL.Tests
                 "@1 Peer.Ack : T = " + receive,
                 "@2 Peer.Ack : U = " + receive,
             }, runs);
+        }
+
+        [Fact]
+        public void ThreeReceivesWhoseLastPartIsTheSameRunFromOneNewState()
+        {
+            // C's Send is answered by Q; A's and B's by P and S, whose own Sends Q answers.
+            const string q = "Receive\n\tQ : *\n\t\tDone.Ok : 0\n\t\t\tF : 1\n\t\tSet\n\t\t\t<X> : 1\n";
+            string Reaction(string name, string test, string receive) =>
+                name + " : *\n\t" + test + "\n\tSend : <Self>\n\t\tKind : \"" + name + "\"\n" + Indent(Indent(receive));
+            var runs = Runs("M\n\tH : 1\n\t\tVerify\n" + Indent(Indent(Indent(Reaction("C", "Btn.Press : 0\n\t\tF : 3", q)
+                + Reaction("A", "Btn.Press : 0\n\t\tF : 1", "Receive\n" + Indent(Reaction("P", "Peer.Ack : 0\n\t\tF : 1", q)))
+                + Reaction("B", "Btn.Press : 0\n\t\tF : 2", "Receive\n" + Indent(Reaction("S", "Knob.Turn : 0\n\t\tF : 1", q)))))),
+                "\tS\n\t\tIsEndState : 0\n\t\tTransitions\n\t\t\tBtn.Press : T\n\t\t\t\tHandler : H\n\tT\n\t\tIsEndState : 1\n\t\tTransitions\n", out _);
+
+            Assert.Equal(new[]
+            {
+                "@1 Done.Ok : T = Verify{Q : *{Done.Ok : 0{F : 1} Set{<X> : 1}}}",
+                "@1 Peer.Ack : @1 = Verify{P : *{Peer.Ack : 0{F : 1} Send : $Z{Kind : \"P\"}}}",
+                "@1 Knob.Turn : @1 = Verify{S : *{Knob.Turn : 0{F : 1} Send : $Z{Kind : \"S\"}}}",
+            }, runs.Skip(1));
+        }
+
+        [Fact]
+        public void StatesWithTheSameTransitionsMergeBesideAStateWithNone()
+        {
+            const string toU = "\t\tIsEndState : 0\n\t\tTransitions\n\t\t\tBtn.Press : U\n\t\t\t\tHandler : B\n";
+            var obj = Hcl.Compile(Hcl.MakeMachine("M", ("handlers.utx", "M\n\tA : 1\n\t\tSet\n\t\t\t<X> : 1\n\tB : 1\n\t\tSet\n\t\t\t<X> : 2\n"),
+                ("M.utx", Head + "\tS\n\t\tIsEndState : 0\n\t\tTransitions\n\t\t\tBtn.Press : T\n\t\t\t\tHandler : A\n\tT\n" + toU + "\tV\n" + toU
+                    + "\tU\n\t\tIsEndState : 1\n")), true);
+
+            Assert.Equal(new[] { "S", "T", "U" }, Hcl.Read(obj, "M.utx").QueryNode("States").Nodes.Select(s => s.Key));
         }
 
         [Fact]

@@ -100,6 +100,48 @@ namespace Zalnovel.Tools.HCL.Tests
             var m = Compile("M\n\tH : 1\n\t\tSend : <Self>\n\t\t\tKind : \"h\"\n\tDead : 1\n\t\tSend : <Self>\n\t\t\tKind : \"d\"\n", RunsH, true);
 
             Assert.Equal(new[] { "H" }, m.Nodes.Select(n => n.Key).ToArray());
+            // With no States nothing runs them.
+            Assert.Empty(Compile("M\n\tH : 1\n\t\tSet\n\t\t\t<X> : 1\n", "Variables\n\tX : Int\n", true).Nodes);
+        }
+
+        [Fact]
+        public void ADeactivatedReactionKeepsActivatorSourceIdInItsOwnHandlerOnly()
+        {
+            var m = Compile("M\n\tA : 1\n\t\tVerify\n\t\t\tR : -\n\t\t\t\tB.E : 0\n\t\t\t\t\tF : 1\n\t\t\t\tStore\n\t\t\t\t\t<X> : ?activator.SourceId\n"
+                + "\tH : 1\n\t\tStore\n\t\t\t<X> : ?activator.SourceId\n", "Variables\n\tX : Id\n" + RunsH + "\t\t\tB.E : S\n\t\t\t\tHandler : A\n", true);
+
+            Assert.Contains("?activator.SourceId", m.QueryNode("A").Serialize(""));
+            Assert.Equal(new[] { "SourceId : $A" }, Lines(m.QueryNode("H").QueryNode("Store")));
+        }
+
+        [Fact]
+        public void ALocalReadInTheReceiveIsNotInlinedIntoTheSend()
+        {
+            var m = Compile("M\n\tH : 1\n\t\tSet\n\t\t\t?t : <X> + 1\n\t\tSend : <Self>\n\t\t\tA : ?t\n\t\t\tReceive\n"
+                + "\t\t\t\tOk : *\n\t\t\t\t\tB.E : 0\n\t\t\t\t\t\tF : 1\n\t\t\t\t\tSet\n\t\t\t\t\t\t<X> : ?t\n", "Variables\n\tX : Int\n" + RunsH, true);
+
+            var send = m.Nodes.Single(h => h.QueryNode("Send") != null);
+            Assert.Equal(new[] { "$A : <X> + 1" }, Lines(send.QueryNode("Set")));
+            Assert.Equal(new[] { "A : $A" }, Lines(send.QueryNode("Send")));
+        }
+
+        [Fact]
+        public void ADeactivatedReactionDoesNotHideALaterActiveOneWithItsTest()
+        {
+            var h = Compile("M\n\tH : 1\n\t\tVerify\n\t\t\tA : *\n\t\t\t\tA.E : 0\n\t\t\t\t\tF : 1\n\t\t\t\tSet\n\t\t\t\t\t<X> : 1\n"
+                + "\t\t\tB : -\n\t\t\t\tA.E : 0\n\t\t\t\t\tF : 2\n\t\t\t\tSet\n\t\t\t\t\t<X> : 2\n"
+                + "\t\t\tC : *\n\t\t\t\tA.E : 0\n\t\t\t\t\tF : 2\n\t\t\t\tSet\n\t\t\t\t\t<X> : 3\n", "Variables\n\tX : Int\n" + RunsH, true).QueryNode("H");
+
+            Assert.Equal(new[] { "A : *", "B : -", "C : *" }, Lines(h.QueryNode("Verify")));
+        }
+
+        [Fact]
+        public void AHandlerWithAReceiveAndNoVerifyIsTypedAsOne()
+        {
+            var h = Compile("M\n\tH : 1\n\t\tReceive\n\t\t\tOk : *\n\t\t\t\tA.E : 0\n\t\t\t\t\tF : 1\n\t\t\t\tSet\n\t\t\t\t\t<X> : 1\n",
+                "Variables\n\tX : Int\n" + RunsH, true).QueryNode("H");
+
+            Assert.Equal("3", h.KeyValue);
         }
     }
 }
