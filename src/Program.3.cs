@@ -229,7 +229,7 @@ namespace Zalnovel.Tools.HCL
                     foreach (var reaction in verify.Nodes)
                     {
                         var set = SectionOf(reaction, "Set");
-                        (set.QueryNode("Step") ?? set.AddChildren("Step", "")).KeyValue = (++n).ToString();
+                        SectionOf(set, "Step").KeyValue = (++n).ToString();
                     }
                 }
             }
