@@ -662,7 +662,7 @@ namespace Zalnovel.Tools.HCL
 
 				foreach (MetaTextLine s in h.Nodes)
 				{
-					if (CanVerifyBeSplitted(s))
+					if (CanVerifyBeSplit(s))
 					{
 						Console.WriteLine("[AI] Splitting verify in handler {0}", s.Key);
 						todel.AddRange(MakeChainFromHandler(s, machine));
@@ -1218,7 +1218,7 @@ namespace Zalnovel.Tools.HCL
 
 			foreach (MetaTextLine v in verify.Nodes)
 			{
-				if (CanStandartizeSection(v))
+				if (CanStandardizeSection(v))
 				{
 					MetaTextLine s = v.AddChildren(activator, "0");
 
@@ -1243,7 +1243,7 @@ namespace Zalnovel.Tools.HCL
 			return ret;
 		}
 
-		private static Boolean CanStandartizeSection(MetaTextLine section)
+		private static Boolean CanStandardizeSection(MetaTextLine section)
 		{
 			if (section.KeyValue != "-")
 				return false;

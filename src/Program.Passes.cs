@@ -240,7 +240,7 @@ namespace Zalnovel.Tools.HCL
         /// that entry's variable, when nothing between them wrote that variable or a name the
         /// calculation reads.
         /// </summary>
-        private static void RemoveRedundandCalculations(MetaTextLine l)
+        private static void RemoveRedundantCalculations(MetaTextLine l)
         {
             if (l.Key == "Set")
             {
@@ -265,7 +265,7 @@ namespace Zalnovel.Tools.HCL
                 }
             }
 
-            foreach (var n in l.Nodes) RemoveRedundandCalculations(n);
+            foreach (var n in l.Nodes) RemoveRedundantCalculations(n);
         }
 
         private static void CollapseSend(MetaTextLine l)

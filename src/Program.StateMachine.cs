@@ -432,7 +432,7 @@ namespace Zalnovel.Tools.HCL
 			return new List<MetaTextLine> { first, second };
 		}
 
-		private static Boolean CanVerifyBeSplitted(MetaTextLine handler)
+		private static Boolean CanVerifyBeSplit(MetaTextLine handler)
 		{
 			MetaTextLine verify = handler.QueryNode("Verify");
 

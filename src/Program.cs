@@ -151,7 +151,7 @@ namespace Zalnovel.Tools.HCL
             FixParents(handlers);
             TryMinimizeSetSections(handlers);
             FixParents(handlers);
-            RemoveRedundandCalculations(handlers);
+            RemoveRedundantCalculations(handlers);
             FixParents(handlers);
             UpdateStepNumbers(handlers);
 
@@ -1037,10 +1037,10 @@ namespace Zalnovel.Tools.HCL
 
         private static bool CanBeInlined(string p, MetaTextLine reaction)
         {
-            return !IsLocalVariableUsedIn2NdLevelBlock(reaction, p);
+            return !IsLocalVariableUsedIn2ndLevelBlock(reaction, p);
         }
 
-        public static bool IsLocalVariableUsedIn2NdLevelBlock(MetaTextLine instr, string variable)
+        public static bool IsLocalVariableUsedIn2ndLevelBlock(MetaTextLine instr, string variable)
         {
             var action = instr.QueryNode("Send") ?? instr.QueryNode("Raise");
             if (action == null)
@@ -1049,13 +1049,13 @@ namespace Zalnovel.Tools.HCL
                 return action != null;
             }
 
-            var recieveSection = action.QueryNode("Receive");
-            return recieveSection == null ? action.QueryNode("Await") != null && FindVariableInBlock(action, variable) : FindVariableInBlock(recieveSection, variable);
+            var receiveSection = action.QueryNode("Receive");
+            return receiveSection == null ? action.QueryNode("Await") != null && FindVariableInBlock(action, variable) : FindVariableInBlock(receiveSection, variable);
         }
 
         private static bool FindVariableInBlock(MetaTextLine data, string variable)
         {
-            if (data.KeyValue == variable || IsLamdaContainsVariable(data.KeyValue, variable)) return true;
+            if (data.KeyValue == variable || IsLambdaContainsVariable(data.KeyValue, variable)) return true;
             foreach (var m in data.Nodes)
             {
                 if (FindVariableInBlock(m, variable)) return true;
@@ -1063,7 +1063,7 @@ namespace Zalnovel.Tools.HCL
             return false;
         }
 
-        private static bool IsLamdaContainsVariable(string lambda, string variable)
+        private static bool IsLambdaContainsVariable(string lambda, string variable)
         {
             if (!lambda.StartsWith(@"<") || !lambda.EndsWith(@">")) return false;
             // A match is counted only when the variable is followed by > or , and is not at index
