@@ -131,8 +131,8 @@ namespace Zalnovel.Tools.HCL
             ExpandAnswer(handlers);
 
             Console.WriteLine(@"[AI] Применение правил трансформации");
-            var i = FTransformator.Fire(handlers);
-            Console.WriteLine(@"[AI] Сработало правил: {0}", i);
+            var fired = FTransformator.Fire(handlers);
+            Console.WriteLine(@"[AI] Сработало правил: {0}", fired);
 
             FixParents(handlers);
             ProcessMetaVariables(handlers, machine);
@@ -315,8 +315,8 @@ namespace Zalnovel.Tools.HCL
 
                     Console.WriteLine(@"[AI] Оптимизация обработчиков");
 
-                    i = FOptimizer.Fire(machineDefinition.Nodes);
-                    Console.WriteLine(@"[AI] Сработало правил: {0}", i);
+                    fired = FOptimizer.Fire(machineDefinition.Nodes);
+                    Console.WriteLine(@"[AI] Сработало правил: {0}", fired);
 
                     // Handler types are worked out after the optimizer has run, because they
                     // depend on which sections remain.
@@ -537,24 +537,24 @@ namespace Zalnovel.Tools.HCL
             return p;
         }
 
-        private static void OptimizeForms(MetaTextLine i)
+        private static void OptimizeForms(MetaTextLine l)
         {
             foreach (var pair in FForms)
             {
-                i.Value = i.Value.Replace(pair.Key, pair.Value);
+                l.Value = l.Value.Replace(pair.Key, pair.Value);
             }
             // Removes the space that follows the colon in these short lambda heads once the form
             // substitutions are done.
-            i.Value = i.Value.Replace(@"<K: ", @"<K:");
-            i.Value = i.Value.Replace(@"<O: ", @"<O:");
-            i.Value = i.Value.Replace(@"<G: ", @"<G:");
-            i.Value = i.Value.Replace(@"<D: ", @"<D:");
-            i.Value = i.Value.Replace(@"<E: ", @"<E:");
-            i.Value = i.Value.Replace(@"<h: ", @"<h:");
-            i.Value = i.Value.Replace(@"<g: ", @"<g:");
-            foreach (var h in i.Nodes)
+            l.Value = l.Value.Replace(@"<K: ", @"<K:");
+            l.Value = l.Value.Replace(@"<O: ", @"<O:");
+            l.Value = l.Value.Replace(@"<G: ", @"<G:");
+            l.Value = l.Value.Replace(@"<D: ", @"<D:");
+            l.Value = l.Value.Replace(@"<E: ", @"<E:");
+            l.Value = l.Value.Replace(@"<h: ", @"<h:");
+            l.Value = l.Value.Replace(@"<g: ", @"<g:");
+            foreach (var n in l.Nodes)
             {
-                OptimizeForms(h);
+                OptimizeForms(n);
             }
         }
 
@@ -960,10 +960,10 @@ namespace Zalnovel.Tools.HCL
             return false;
         }
 
-        private static bool DetectEventVariable(MetaTextLine i)
+        private static bool DetectEventVariable(MetaTextLine l)
         {
-            if (i.Value.Contains(@"?event")) return true;
-            foreach (var m in i.Nodes)
+            if (l.Value.Contains(@"?event")) return true;
+            foreach (var m in l.Nodes)
             {
                 if (DetectEventVariable(m)) return true;
             }
@@ -976,9 +976,9 @@ namespace Zalnovel.Tools.HCL
             var setSection = line.QueryNode("Set");
             if (setSection != null)
             {
-                foreach (var reaction in setSection.Nodes)
+                foreach (var entry in setSection.Nodes)
                 {
-                    if (IsLocalVariable(reaction.Key))
+                    if (IsLocalVariable(entry.Key))
                     {
                         // найти все упоминания переменной
                         var varFound = false;
@@ -988,13 +988,13 @@ namespace Zalnovel.Tools.HCL
                             // read nowhere else is removed. An empty Set with no value is dropped
                             // as well.
                             if (l == setSection) continue;
-                            if (FindVariableInBlock(l, reaction.Key))
+                            if (FindVariableInBlock(l, entry.Key))
                             {
                                 varFound = true;
                                 break;
                             }
                         }
-                        if (!varFound) removeList.Add(reaction);
+                        if (!varFound) removeList.Add(entry);
                     }
                 }
                 setSection.RemoveNodes(removeList);
@@ -1012,13 +1012,13 @@ namespace Zalnovel.Tools.HCL
             var actionSection = line.QueryNode("Send") ?? line.QueryNode("Raise");
             if (setSection != null && actionSection != null)
             {
-                foreach (var reaction in setSection.Nodes)
+                foreach (var entry in setSection.Nodes)
                 {
                     // A local is inlined into the action when it is not read inside the action's
                     // Receive block, or inside an Await block that has no Receive.
-                    if (IsLocalVariable(reaction.Key) && CanBeInlined(reaction.Key, line))
+                    if (IsLocalVariable(entry.Key) && CanBeInlined(entry.Key, line))
                     {
-                        InlineVariable(actionSection, reaction.Key, reaction.KeyValue);
+                        InlineVariable(actionSection, entry.Key, entry.KeyValue);
                     }
                 }
             }
@@ -1028,16 +1028,14 @@ namespace Zalnovel.Tools.HCL
             }
         }
 
-        private static void InlineVariable(MetaTextLine reaction, string variable, string value)
+        private static void InlineVariable(MetaTextLine action, string variable, string value)
         {
-            Dictionary<string, string> inlineRules = new Dictionary<string, string>();
-            inlineRules.Add(variable, value);
-            Refactor.UpdateProcedureBody(reaction, inlineRules);
+            Refactor.UpdateProcedureBody(action, new Dictionary<string, string> { { variable, value } });
         }
 
-        private static bool CanBeInlined(string p, MetaTextLine reaction)
+        private static bool CanBeInlined(string variable, MetaTextLine line)
         {
-            return !IsLocalVariableUsedIn2ndLevelBlock(reaction, p);
+            return !IsLocalVariableUsedIn2ndLevelBlock(line, variable);
         }
 
         public static bool IsLocalVariableUsedIn2ndLevelBlock(MetaTextLine instr, string variable)
@@ -1084,8 +1082,7 @@ namespace Zalnovel.Tools.HCL
             {
                 foreach (var fileName in Directory.GetFiles(path, "*.dsl"))
                 {
-                    var temp = DslTemplate.Load(fileName);
-                    FDslTemplates.Add(temp);
+                    FDslTemplates.Add(DslTemplate.Load(fileName));
                 }
             }
 
@@ -1096,8 +1093,7 @@ namespace Zalnovel.Tools.HCL
             {
                 foreach (var fileName in Directory.GetFiles(path, "*.dsl"))
                 {
-                    var temp = DslTemplate.Load(fileName);
-                    FDslTemplates.Add(temp);
+                    FDslTemplates.Add(DslTemplate.Load(fileName));
                 }
             }
         }
