@@ -951,10 +951,10 @@ namespace Zalnovel.Tools.HCL
             return true;
         }
 
-        private static bool IsGenerationValid(string p)
+        private static bool IsGenerationValid(string value)
         {
             // A generation that is not numeric, or is negative, counts as unknown.
-            if (int.TryParse(p, out int generation))
+            if (int.TryParse(value, out int generation))
                 return generation >= 0;
 
             return false;
@@ -1070,9 +1070,9 @@ namespace Zalnovel.Tools.HCL
             return lambda.IndexOf(variable + @",", StringComparison.InvariantCulture) > 0;
         }
 
-        private static bool IsLocalVariable(string p)
+        private static bool IsLocalVariable(string name)
         {
-            return p.StartsWith("?");
+            return name.StartsWith("?");
         }
 
         public static void LoadDsl(string root)
